@@ -2,7 +2,7 @@
 // Matrix4x4, Mathf, Color, Bounds, Ray, LayerMask and Random, with the same conventions as the engine
 // (column vectors, ZXY Euler order). Quaternion products and matrix inversion hand on to System.Numerics.
 using System;
-using N = System.Numerics;
+using Num = System.Numerics;
 
 namespace UnityEngine
 {
@@ -116,13 +116,13 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
 
-        N.Quaternion N => new N.Quaternion(x, y, z, w);
-        static Quaternion From(N.Quaternion q) => new Quaternion(q.X, q.Y, q.Z, q.W);
+        Num.Quaternion N => new Num.Quaternion(x, y, z, w);
+        static Quaternion From(Num.Quaternion q) => new Quaternion(q.X, q.Y, q.Z, q.W);
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) => From(N.Quaternion.Multiply(a.N, b.N));
+        public static Quaternion operator *(Quaternion a, Quaternion b) => From(Num.Quaternion.Multiply(a.N, b.N));
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
-            var r = N.Vector3.Transform(new N.Vector3(v.x, v.y, v.z), q.N);
+            var r = Num.Vector3.Transform(new Num.Vector3(v.x, v.y, v.z), q.N);
             return new Vector3(r.X, r.Y, r.Z);
         }
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -131,15 +131,15 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Quaternion q && q == this;
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
-        public static Quaternion Inverse(Quaternion q) => From(N.Quaternion.Inverse(q.N));
+        public static Quaternion Inverse(Quaternion q) => From(Num.Quaternion.Inverse(q.N));
         public static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             var a = axis.normalized;
-            return From(N.Quaternion.CreateFromAxisAngle(new N.Vector3(a.x, a.y, a.z), degrees * Mathf.Deg2Rad));
+            return From(Num.Quaternion.CreateFromAxisAngle(new Num.Vector3(a.x, a.y, a.z), degrees * Mathf.Deg2Rad));
         }
         // Unity order: Z, then X, then Y; System.Numerics' yaw/pitch/roll applies the same order.
         public static Quaternion Euler(float x, float y, float z) =>
-            From(N.Quaternion.CreateFromYawPitchRoll(y * Mathf.Deg2Rad, x * Mathf.Deg2Rad, z * Mathf.Deg2Rad));
+            From(Num.Quaternion.CreateFromYawPitchRoll(y * Mathf.Deg2Rad, x * Mathf.Deg2Rad, z * Mathf.Deg2Rad));
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -164,10 +164,10 @@ namespace UnityEngine
         static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {
             // Columns r, u, f of a rotation matrix; System.Numerics stores row vectors, so its rows are our columns.
-            var m = new N.Matrix4x4(r.x, r.y, r.z, 0, u.x, u.y, u.z, 0, f.x, f.y, f.z, 0, 0, 0, 0, 1);
-            return From(N.Quaternion.Normalize(N.Quaternion.CreateFromRotationMatrix(m)));
+            var m = new Num.Matrix4x4(r.x, r.y, r.z, 0, u.x, u.y, u.z, 0, f.x, f.y, f.z, 0, 0, 0, 0, 1);
+            return From(Num.Quaternion.Normalize(Num.Quaternion.CreateFromRotationMatrix(m)));
         }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => From(N.Quaternion.Slerp(a.N, b.N, Mathf.Clamp01(t)));
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => From(Num.Quaternion.Slerp(a.N, b.N, Mathf.Clamp01(t)));
         public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
     }
 
@@ -179,8 +179,8 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
 
         // System.Numerics uses row vectors, so its matrix is our transpose.
-        N.Matrix4x4 N => new N.Matrix4x4(m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33);
-        static Matrix4x4 From(N.Matrix4x4 n) => new Matrix4x4
+        Num.Matrix4x4 N => new Num.Matrix4x4(m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33);
+        static Matrix4x4 From(Num.Matrix4x4 n) => new Matrix4x4
         {
             m00 = n.M11, m10 = n.M12, m20 = n.M13, m30 = n.M14,
             m01 = n.M21, m11 = n.M22, m21 = n.M23, m31 = n.M24,
@@ -188,8 +188,8 @@ namespace UnityEngine
             m03 = n.M41, m13 = n.M42, m23 = n.M43, m33 = n.M44,
         };
 
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => From(N.Matrix4x4.Multiply(b.N, a.N));
-        public Matrix4x4 inverse => N.Matrix4x4.Invert(N, out var inv) ? From(inv) : default;
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => From(Num.Matrix4x4.Multiply(b.N, a.N));
+        public Matrix4x4 inverse => Num.Matrix4x4.Invert(N, out var inv) ? From(inv) : default;
         public Vector4 GetColumn(int i) => i switch
         {
             0 => new Vector4(m00, m10, m20, m30),
