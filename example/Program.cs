@@ -21,6 +21,7 @@ using UnityEngine.Networking;
 
 Debug.echo = false;
 NetworkServer.active = NetworkClient.active = true; // a listen host
+new GameObject("NetworkManager").AddComponent<NetworkManager>();
 foreach (var p in Chainloader.LoadPlugins(typeof(FrameworkPlugin).Assembly)) Say($"loaded plug-in {p.GetType().Name}");
 Say($"message types registered: {string.Join(", ", NetworkingAPI.registeredMessages.Select(t => t.Name))}");
 

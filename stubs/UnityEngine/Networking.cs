@@ -35,6 +35,7 @@ namespace UnityEngine.Networking
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton;
+        void Awake() { if (!singleton) singleton = this; }
     }
 
     public static class NetworkServer
