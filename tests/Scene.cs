@@ -23,6 +23,7 @@ namespace SurvivorFramework.Tests
 
         protected Scene()
         {
+            _ = Plugins; // loads the plug-in before the first test, whichever runs first
             Engine.Reset();
             NetworkServer.active = NetworkClient.active = true;
             LocalUserManager.ClearUsers();
