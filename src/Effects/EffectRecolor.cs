@@ -44,7 +44,7 @@ namespace SurvivorFramework.Effects
                     if (t <= stops[i + 1].pos)
                     {
                         // Linear between the two stops around t. For example, x = 204 gives t =
-                        // 0.8, which is 2/3 of the way from main to highlight.
+                        // 0.8, which is halfway from main to highlight.
                         c = Color.Lerp(stops[i].col, stops[i + 1].col,
                             (t - stops[i].pos) / (stops[i + 1].pos - stops[i].pos));
                         break;

@@ -104,7 +104,9 @@ namespace RoR2
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
 
         public static void Register(string path, Object asset) => assets[path] = asset;
-        public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out var a) ? a as T : null;
+        // A path that was not registered throws rather than giving null (VanillaEffects expects either).
+        public static T Load<T>(string path) where T : Object =>
+            assets.TryGetValue(path, out var a) ? a as T : throw new System.InvalidOperationException($"Invalid key: {path}");
     }
 
     public static class TeleportHelper
