@@ -477,6 +477,11 @@ namespace SurvivorFramework.Tests
                     Assert.InRange(p.z, -0.06f, 0.21f);
                 }
             }
+            // A copy with no walker state yet glows from its model standing on the wall.
+            var r = Ninja(g => { Feet()(g); g.GetComponent<CharacterBody>().hasEffectiveAuthority = false; g.GetComponent<CharacterMotor>().useGravity = false; }, new Vector3(3f, 3f, 6.5f));
+            r.transform.rotation = Quaternion.FromToRotation(Vector3.up, Vector3.back);
+            Run(0.3f);
+            Assert.All(r.GetComponentsInChildren<LineRenderer>(), l => Assert.True(l.enabled));
             model.GetComponent<CharacterModel>().invisibilityCount = 1;
             Run(0.5f);
             Assert.All(lines, l => Assert.False(l.enabled));

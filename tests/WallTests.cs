@@ -43,7 +43,8 @@ namespace SurvivorFramework.Tests
             Hold(b, 0.4f);
             Assert.Equal("JumpLeap", Pose(b));
             Until(() => W(b).onWall);
-            Assert.Equal(7f, b.transform.position.z, 3);
+            Assert.Equal(6.5f, b.transform.position.z, 3);
+            Assert.Equal(7.5f, b.footPosition.z, 3);
             Assert.True(c.onWall);
             Assert.Equal(new Vector3(0f, 0f, -1f), c.surfaceNormal);
             float y = b.transform.position.y;
@@ -67,7 +68,7 @@ namespace SurvivorFramework.Tests
         [Fact]
         public void TapJumpsOffWithAFlipAndASettleTimeBeforeTheNext()
         {
-            Box("Facing", new Vector3(0f, 4f, 5.5f), new Vector3(20f, 8f, 1f));
+            Box("Facing", new Vector3(0f, 4f, 3.5f), new Vector3(20f, 8f, 1f));
             var b = Clung();
             float y = b.transform.position.y;
             Hold(b, 0.04f);
@@ -128,12 +129,12 @@ namespace SurvivorFramework.Tests
             Run(0.1f);
             Hold(b, 0.04f);
             Until(() => W(b).onWall);
-            Assert.Equal(4.5f, b.transform.position.y, 3);
+            Assert.Equal(4f, b.transform.position.y, 3);
             Assert.Equal(Vector3.down, c.surfaceNormal);
             b.inputBank.moveVector = Vector3.right;
             Run(0.5f);
             Assert.InRange(b.transform.position.x, 3f, 3.6f);
-            Assert.Equal(4.5f, b.transform.position.y, 3);
+            Assert.Equal(4f, b.transform.position.y, 3);
             b.inputBank.moveVector = Vector3.zero;
             Hold(b, 0.04f);
             Assert.Equal("JumpFlip", Pose(b));

@@ -58,7 +58,7 @@ namespace SurvivorFramework.Movement
                 motor.velocity = hold ? Vector3.zero : AlongSurface(body.inputBank ? body.inputBank.moveVector : Vector3.zero) * body.moveSpeed;
                 // Contact is kept by casting toward the surface from where the body is about to be.
                 Vector3 next = transform.position + motor.velocity * dt;
-                if (Physics.Raycast(next, -surfaceNormal, out var hit, body.radius + skin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+                if (Physics.Raycast(next, -surfaceNormal, out var hit, Vector3.Distance(transform.position, body.footPosition) + skin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     && !IsFloor(hit.normal))
                     Stick(hit);
                 else Detach(motor.velocity);
@@ -66,13 +66,14 @@ namespace SurvivorFramework.Movement
             Sync();
         }
 
-        // Sits the body one radius off the surface and takes its normal.
+        // Stands the body on the surface: its up turns to the surface's normal and its feet rest on it.
         private void Stick(RaycastHit hit)
         {
+            float height = Vector3.Distance(transform.position, body.footPosition);
             surfaceNormal = hit.normal;
             mode = surfaceNormal.y < -0.5f ? Mode.Ceiling : Mode.Wall;
-            Vector3 offset = Vector3.Project(transform.position - hit.point, surfaceNormal);
-            transform.position += surfaceNormal * body.radius - offset;
+            transform.rotation = Quaternion.FromToRotation(transform.up, surfaceNormal) * transform.rotation;
+            transform.position += surfaceNormal * height - Vector3.Project(transform.position - hit.point, surfaceNormal);
         }
 
         // On a wall, pushing into it climbs and sideways input walks across; on a ceiling the input
@@ -96,6 +97,7 @@ namespace SurvivorFramework.Movement
             hold = false;
             mode = Mode.Ground;
             surfaceNormal = Vector3.up;
+            transform.rotation = Quaternion.FromToRotation(transform.up, Vector3.up) * transform.rotation;
             body.characterMotor.velocity = velocity;
         }
 

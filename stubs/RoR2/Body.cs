@@ -90,7 +90,8 @@ namespace RoR2
             get
             {
                 var c = GetComponent<CapsuleCollider>();
-                return transform.position - Vector3.up * (c ? (c.height * 0.5f - c.center.y) * transform.lossyScale.y : 0f);
+                // Along the body's own up, so a body turned to stand on a wall has its feet on the wall.
+                return transform.position - transform.up * (c ? (c.height * 0.5f - c.center.y) * transform.lossyScale.y : 0f);
             }
         }
 
