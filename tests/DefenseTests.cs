@@ -1,5 +1,6 @@
 using System.Linq;
 using RoR2;
+using RoR2.CameraModes;
 using RoR2.Navigation;
 using RoR2.Skills;
 using SurvivorFramework.Defense;
@@ -49,6 +50,14 @@ namespace SurvivorFramework.Tests
             Nodes(new Vector3(0f, 0f, 4f), new Vector3(0f, 0f, -10f), new Vector3(12f, 0f, 0f), Safe, new Vector3(0f, 0f, 25f));
             var enemy = new GameObject("Enemy");
             enemy.transform.position = Threat;
+            CameraRigController Rig(GameObject target)
+            {
+                var r = new GameObject("Camera").AddComponent<CameraRigController>();
+                r.target = target;
+                r.cameraMode = CameraModePlayerBasic.playerBasic;
+                return r;
+            }
+            CameraRigController rig = Rig(b.gameObject), other = Rig(enemy);
             Run(0.5f);
             Assert.Equal(6f, skill.cooldownRemaining, 1);
             Assert.True(Hit(b, new Vector3(0f, 1f, 20f), enemy).rejected);
@@ -56,6 +65,9 @@ namespace SurvivorFramework.Tests
             Assert.True(b.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
             Assert.Equal(Safe, b.footPosition);
             Assert.Equal(new[] { Vector3.zero, Safe }, Smokes());
+            // The player's camera turns back toward the origin, tilted down; other players' don't.
+            Assert.InRange(Vector3.Distance(new Vector3(0f, -0.148f, -0.989f), rig.currentCameraState.rotation * Vector3.forward), 0f, 0.001f);
+            Assert.Equal(Quaternion.identity, other.currentCameraState.rotation);
             var log = Assert.Single(Logs());
             Assert.Equal(0.02f, log.transform.position.y, 3);
             Assert.True(Toss(log).z > 0f);

@@ -16,7 +16,6 @@ namespace RoR2
     {
         public BuffIndex buffIndex;
         public bool canStack;
-        public bool isDebuff;
 
         public BuffDef() { buffIndex = BuffCatalog.Register(this); }
     }
@@ -32,7 +31,6 @@ namespace RoR2
             return (BuffIndex)(defs.Count - 1);
         }
 
-        public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < defs.Count ? defs[(int)buffIndex] : null;
 
         public static BuffIndex FindBuffIndex(string buffName)
         {
@@ -216,10 +214,10 @@ namespace RoR2
 
     public class DamageInfo
     {
-        public GameObject attacker, inflictor;
-        public float damage, procCoefficient = 1f;
+        public GameObject attacker;
+        public float damage;
         public Vector3 position;
-        public bool rejected, crit;
+        public bool rejected;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
     }
 

@@ -33,7 +33,6 @@ namespace RoR2
         public int intVal { get; private set; }
         public LayerMask mask => 1 << intVal;
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 };
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex debris = new LayerIndex { intVal = 13 };
     }
@@ -101,7 +100,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 wasDown = down;

@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
-        public bool IsEmpty() => Value == 0;
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
         public bool Equals(NetworkInstanceId o) => o.Value == Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && Equals(n);
@@ -28,8 +27,6 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkInstanceId netId => NetworkServer.Spawn(gameObject);
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
     }
 
     public class NetworkManager : MonoBehaviour

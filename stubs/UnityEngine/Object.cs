@@ -16,7 +16,6 @@ namespace UnityEngine
         readonly int instanceId = ++nextId;
         public virtual string name { get; set; } = "";
 
-        public int GetInstanceID() => instanceId;
 
         public static implicit operator bool(Object o) => o is object && !o.destroyed;
         public static bool operator ==(Object a, Object b)
@@ -230,7 +229,6 @@ namespace UnityEngine
                 if (gameObject && gameObject.activeInHierarchy && awoken) Engine.SetEnabledState(this, value);
             }
         }
-        public bool isActiveAndEnabled => enabled_ && gameObject && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -301,7 +299,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public Transform Find(string n)
         {
@@ -316,8 +313,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedTime => time;
         public static int frameCount { get; internal set; }
     }
 

@@ -98,8 +98,6 @@ namespace UnityEngine
         public NoiseModule noise => new NoiseModule(s);
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(s);
 
-        public bool isPlaying => playing;
-        public bool isEmitting => emitting;
         public int particleCount => particles.Count;
         public float time => time_;
 

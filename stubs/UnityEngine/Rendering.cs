@@ -98,11 +98,6 @@ namespace UnityEngine
             if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])pixels.Clone();
-        }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -202,7 +197,6 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) =>
             block = properties == null ? new Dictionary<int, Color>() : new Dictionary<int, Color>(properties.colors);
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.colors = new Dictionary<int, Color>(block);
 
         protected internal override void OnCloned()
         {
