@@ -31,7 +31,6 @@ namespace RoR2
             return (BuffIndex)(defs.Count - 1);
         }
 
-
         public static BuffIndex FindBuffIndex(string buffName)
         {
             foreach (var d in defs) if (d.name == buffName) return d.buffIndex;
