@@ -174,14 +174,7 @@ Say($"frames run {Time.frameCount}, engine errors {Engine.errors.Count}");
 
 static void Say(string s) => Console.WriteLine($"[{Time.time,5:0.00}s] {s}");
 
-static void Run(float seconds, Action perFrame = null)
-{
-    for (int i = 0; i < Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 1e-4f); i++)
-    {
-        perFrame?.Invoke();
-        Engine.Step();
-    }
-}
+static void Run(float seconds, Action perFrame = null) => Engine.Run(seconds, perFrame);
 
 static void Hud() => Say("HUD: " + string.Join(" | ", GUI.drawn.Where(e => e.kind == "Label").Select(e => e.text)));
 

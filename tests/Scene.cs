@@ -43,14 +43,7 @@ namespace SurvivorFramework.Tests
             return b;
         }
 
-        protected static void Run(float seconds, Action perFrame = null)
-        {
-            for (int i = 0; i < Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 1e-4f); i++)
-            {
-                perFrame?.Invoke();
-                Engine.Step();
-            }
-        }
+        protected static void Run(float seconds, Action perFrame = null) => Engine.Run(seconds, perFrame);
 
         protected static BuffDef Buff(string name)
         {

@@ -364,7 +364,15 @@ namespace UnityEngine
             }
         }
 
-        public static void Run(float seconds) => Step(Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 1e-4f));
+        // Runs whole frames for the given time, calling perFrame (a host's input) before each.
+        public static void Run(float seconds, Action perFrame = null)
+        {
+            for (int i = Mathf.CeilToInt(seconds / Time.fixedDeltaTime - 1e-4f); i > 0; i--)
+            {
+                perFrame?.Invoke();
+                Step();
+            }
+        }
 
         // Destroys every object and sets the clock back to zero.
         public static void Reset()
