@@ -170,6 +170,10 @@ Say($"elite killed: alive {enemy.healthComponent.alive}, form {mastery.activeFor
 Event.current.mousePosition = new Vector2(30f, Screen.height - 85f);
 Run(0.02f);
 Hud();
+LocalUserManager.ClearUsers();
+LocalUserManager.AddUser(new LocalUser { cachedBody = Enemy("Commando", new Vector3(5f, 0.9f, 0f)) });
+Run(0.02f);
+Say($"local player on a body without a pool: {GUI.drawn.Count} HUD elements");
 Say($"frames run {Time.frameCount}, engine errors {Engine.errors.Count}");
 
 static void Say(string s) => Console.WriteLine($"[{Time.time,5:0.00}s] {s}");
