@@ -474,7 +474,8 @@ namespace UnityEngine
 
     // Object.Instantiate for a hierarchy: the stand-in's own components are copied whole, others keep
     // the fields Unity serializes (public and [SerializeField], not [NonSerialized]); references into the
-    // copied hierarchy are pointed at the copy. The copy then wakes like a newly added object.
+    // copied hierarchy, single or in arrays and lists, are pointed at the copy. The copy then wakes like
+    // a newly added object.
     static class Cloner
     {
         static readonly Assembly stubs = typeof(Cloner).Assembly;
@@ -539,6 +540,12 @@ namespace UnityEngine
                     if (f.IsInitOnly || f.Name.Contains("<gameObject>")) continue;
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var to))
                         f.SetValue(c, to);
+                    else if (f.GetValue(c) is System.Collections.IList l && (f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) ? f.FieldType.GetGenericArguments()[0] : null) is Type e && typeof(Object).IsAssignableFrom(e))
+                    {
+                        var copy = l is Array a ? (System.Collections.IList)a.Clone() : (System.Collections.IList)Activator.CreateInstance(f.FieldType, l);
+                        for (var i = 0; i < copy.Count; i++) if (copy[i] is Object x && map.TryGetValue(x, out var xto)) copy[i] = xto;
+                        f.SetValue(c, copy);
+                    }
                 }
         }
     }
