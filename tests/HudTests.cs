@@ -46,7 +46,9 @@ namespace SurvivorFramework.Tests
             Assert.DoesNotContain("Hold C to charge Chakra", Labels);
             Event.current.mousePosition = new Vector2(30f, 1000f);
             Engine.Step();
-            Assert.Contains("Hold C to charge Chakra", Labels);
+            var hint = Assert.Single(Drawn("Label"), e => e.text == "Hold C to charge Chakra").rect;
+            bool Overlaps(Rect a) => a.x < hint.x + hint.width && hint.x < a.x + a.width && a.y < hint.y + hint.height && hint.y < a.y + a.height;
+            Assert.DoesNotContain(GUI.drawn, e => e.text != "Hold C to charge Chakra" && Overlaps(e.rect));
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace SurvivorFramework.UI
                 GUI.color = Color.white;
                 GUI.Label(bar, $"{pool.displayName} {pool.current:0}/{pool.usableMax:0}");
                 if (chakra && chakra.chakra == pool && chakra.hintKey != null && bar.Contains(Event.current.mousePosition))
-                    GUI.Label(new Rect(bar.x, bar.y - 22f, 320f, 20f), $"Hold {chakra.hintKey()} to charge {pool.displayName}");
+                    GUI.Label(new Rect(bar.x + bar.width + 8f, bar.y, 320f, 20f), $"Hold {chakra.hintKey()} to charge {pool.displayName}");
                 y -= 26f;
             }
 
