@@ -69,6 +69,16 @@ namespace SurvivorFramework.Tests
             Until(() => b.characterMotor.isGrounded);
             Engine.Step();
             Assert.Equal("BufferEmpty", Pose(b));
+            var c = Ninja();
+            Run(0.1f);
+            Hold(c, 0.3f);
+            Run(0.12f);
+            c.characterMotor.velocity *= 0.4f; // lost 60%: goes on
+            Engine.Step();
+            Assert.Equal("JumpLeap", Pose(c));
+            c.characterMotor.velocity *= 0.1f; // lost 90%: stuck
+            Engine.Step();
+            Assert.Equal("FallIdle", Pose(c));
         }
 
         [Fact]
@@ -117,7 +127,7 @@ namespace SurvivorFramework.Tests
         {
             GenericSkill p = null;
             EntityStateMachine w = null;
-            var b = Ninja(g => { p = Primary(g); w = Weapon(g); });
+            var b = Ninja(g => { p = Primary(g); w = Weapon(g); g.GetComponent<CharacterBody>().maxJumpCount = 2; });
             b.inputBank.moveVector = Vector3.forward;
             Run(0.5f);
             Assert.Equal(7f, b.characterMotor.velocity.z, 2);
@@ -138,9 +148,15 @@ namespace SurvivorFramework.Tests
             Cfg(b.gameObject).primarySlowActive = _ => false;
             Run(0.5f);
             Assert.Equal(7f, b.characterMotor.velocity.z, 2);
+            Net.AnimSync.Play(b, "FullBody, Override", "Slash", 0f);
             Hold(b, 0.04f);
             Assert.IsNotType<Attack>(w.state);
-            Assert.Equal("BufferEmpty", Pose(b));
+            Assert.Equal("Slash", Pose(b)); // a ground jump keeps the attack's full-body clip
+            w.SetNextState(new Attack());
+            Run(0.1f);
+            Hold(b, 0.04f);
+            Assert.IsNotType<Attack>(w.state);
+            Assert.Equal("BufferEmpty", Pose(b)); // a mid-air jump drops it
         }
 
         [Fact]

@@ -217,7 +217,7 @@ namespace SurvivorFramework.Ninja
             bool landed = age > 0.15f && characterMotor.isGrounded;
             // A leap that loses over 80% of its speed after 0.1s counts as stuck on geometry;
             // leaps under 5 m/s are exempt so slow ones don't end at once.
-            bool snagged = age > 0.1f && characterMotor.velocity.sqrMagnitude < 0.2f * leapVel.sqrMagnitude && leapVel.sqrMagnitude > 25f;
+            bool snagged = age > 0.1f && characterMotor.velocity.sqrMagnitude < 0.04f * leapVel.sqrMagnitude && leapVel.sqrMagnitude > 25f;
             if (landed || snagged || age > cfg.leapMaxTime())
             {
                 leaping = false;
@@ -337,7 +337,7 @@ namespace SurvivorFramework.Ninja
             base.ProcessJump();
 
             bool performed = characterMotor && characterMotor.jumpCount > jumpsBefore;
-            if (performed) CancelPrimaryForJump(!airborne);
+            if (performed) CancelPrimaryForJump(airborne);
             if (airborne && performed) Pose(cfg.airJump, 0.05f);
         }
 
