@@ -540,7 +540,7 @@ namespace UnityEngine
                     if (f.IsInitOnly || f.Name.Contains("<gameObject>")) continue;
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var to))
                         f.SetValue(c, to);
-                    else if (f.GetValue(c) is System.Collections.IList l && (f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) ? f.FieldType.GetGenericArguments()[0] : null) is Type e && typeof(Object).IsAssignableFrom(e))
+                    else if (f.GetValue(c) is System.Collections.IList l && typeof(Object).IsAssignableFrom(ElementType(f.FieldType)))
                     {
                         var copy = l is Array a ? (System.Collections.IList)a.Clone() : (System.Collections.IList)Activator.CreateInstance(f.FieldType, l);
                         for (var i = 0; i < copy.Count; i++) if (copy[i] is Object x && map.TryGetValue(x, out var xto)) copy[i] = xto;
@@ -548,5 +548,9 @@ namespace UnityEngine
                     }
                 }
         }
+
+        // The element type of an array or List<T> field (the collections Unity serializes), else null.
+        static Type ElementType(Type t) =>
+            t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
     }
 }
