@@ -227,8 +227,9 @@ namespace SurvivorFramework.Defense
             foreach (var t in log.GetComponentsInChildren<Transform>(true))
                 t.gameObject.layer = LayerIndex.debris.intVal;
 
-            // Place flat at the swap origin with a random yaw.
-            log.transform.SetPositionAndRotation(at + Vector3.up * 0.02f, Quaternion.Euler(0f, ax(0f, 360f), 0f));
+            // Place flat at the swap origin with a random yaw; the fallback cylinder is pivoted at its
+            // centre, so it is raised half a length to rest its base there too.
+            log.transform.SetPositionAndRotation(at + Vector3.up * (logPrefab ? 0.02f : 0.02f + size * 0.5f), Quaternion.Euler(0f, ax(0f, 360f), 0f));
 
             // Own capsule collider on a child so the rigidbody settles on the ground.
             var colHost = new GameObject("LogCollider") { layer = LayerIndex.debris.intVal };
@@ -241,9 +242,9 @@ namespace SurvivorFramework.Defense
             float hAxis = Mathf.Max(0.0001f, Mathf.Abs(ls.y)), rAxis = Mathf.Max(0.0001f, Mathf.Abs(ls.x));
             col.height = size / hAxis;
             col.radius = size * 0.17f / rAxis;
-            // The center is shifted up half a length, so the capsule spans from the pivot upward;
-            // this matches a prefab pivoted at its base.
-            col.center = new Vector3(0f, size * 0.5f / hAxis, 0f);
+            // For a prefab the center is shifted up half a length, so the capsule spans from the pivot
+            // upward, matching a prefab pivoted at its base; the fallback's capsule stays centred on it.
+            col.center = logPrefab ? new Vector3(0f, size * 0.5f / hAxis, 0f) : Vector3.zero;
 
             var rb = log.AddComponent<Rigidbody>();
             rb.mass = logMass; rb.drag = 0.1f; rb.angularDrag = 0.6f;
