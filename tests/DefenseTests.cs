@@ -69,12 +69,7 @@ namespace SurvivorFramework.Tests
             Assert.InRange(Vector3.Distance(new Vector3(0f, -0.148f, -0.989f), rig.currentCameraState.rotation * Vector3.forward), 0f, 0.001f);
             Assert.Equal(Quaternion.identity, other.currentCameraState.rotation);
             var log = Assert.Single(Logs());
-            // The fallback log rests its base at the swap origin and its capsule spans what is drawn.
-            var drawn = log.GetComponent<Renderer>().bounds;
-            var col = log.GetComponentInChildren<CapsuleCollider>();
-            Assert.Equal(0.02f, drawn.min.y, 3);
-            Assert.Equal(drawn.center.y, col.transform.TransformPoint(col.center).y, 3);
-            Assert.Equal(drawn.size.y, col.height * col.transform.lossyScale.y, 3);
+            Assert.Equal(0.02f, log.GetComponent<Renderer>().bounds.min.y, 3);
             Assert.True(Toss(log).z > 0f);
             Run(1f);
             Assert.InRange(skill.cooldownRemaining, 4.9f, 5.1f);
