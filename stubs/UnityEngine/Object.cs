@@ -172,10 +172,13 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>();
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "Default-Material" };
-            // Cylinder and capsule meshes are 2 units tall and 1 across, centred on the pivot.
-            if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) go.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f));
             if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
-            else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) go.AddComponent<CapsuleCollider>();
+            else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder)
+            {
+                go.AddComponent<CapsuleCollider>();
+                // Cylinder and capsule meshes are 2 units tall and 1 across, centred on the pivot.
+                go.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f));
+            }
             else go.AddComponent<BoxCollider>();
             return go;
         }
