@@ -82,8 +82,8 @@ namespace SurvivorFramework.Effects
         CharacterBody body;
         CharacterModel model;
         GameObject root;
-        ParticleSystem flames, baseFlames2, aura, glow, ground;
-        float baseFlames, baseBase, baseAura, baseGlow, baseGround;
+        ParticleSystem flames, baseFlames, aura, glow, ground;
+        float flamesRate, baseFlamesRate, auraRate, glowRate, groundRate;
         float level;
         Light lamp;
 
@@ -112,7 +112,7 @@ namespace SurvivorFramework.Effects
             CapsuleCollider col = GetComponent<CapsuleCollider>();
             // Height is the collider height in world units, at least 1. Without a collider it
             // stays at 1.8, which makes the build scale exactly 1.
-            if (col) H = Mathf.Max(1f, col.height * transform.lossyScale.y);
+            if (col) height = Mathf.Max(1f, col.height * transform.lossyScale.y);
         }
 
         void OnDestroy()
@@ -155,11 +155,11 @@ namespace SurvivorFramework.Effects
             // Flicker factor, about 0.65 to 1.05: 0.85 plus or minus 0.15 from the sine, plus or
             // minus 0.05 from the noise.
             float f = 0.85f + 0.15f * Mathf.Sin(Time.time * 7f) + 0.1f * (Mathf.PerlinNoise(Time.time * 6f, 0.3f) - 0.5f);
-            Rate(flames, baseFlames * level);
-            Rate(baseFlames2, baseBase * level);
-            Rate(aura, baseAura * level);
-            Rate(glow, baseGlow * level);
-            Rate(ground, baseGround * level);
+            Rate(flames, flamesRate * level);
+            Rate(baseFlames, baseFlamesRate * level);
+            Rate(aura, auraRate * level);
+            Rate(glow, glowRate * level);
+            Rate(ground, groundRate * level);
             if (lamp)
             {
                 lamp.intensity = 2.2f * level * f;
@@ -222,7 +222,7 @@ namespace SurvivorFramework.Effects
         }
 
         // ---------------- build ----------------
-        float H = 1.8f;
+        float height = 1.8f;
 
         ParticleSystem NewPS(string name, Material mat, Vector3 localPos, int max)
         {
@@ -280,13 +280,13 @@ namespace SurvivorFramework.Effects
         void Build()
         {
             // Scale factor for sizes, radii and speeds; with a height of 2.7, s is 1.5.
-            float s = H / 1.8f;        // scale everything to the body's own size
+            float s = height / 1.8f;        // scale everything to the body's own size
             root = new GameObject("BuffAura_" + current.name);
             root.transform.SetParent(transform, false);
 
             // ---------------- FULL FLAMES: leaping flames over the whole body ----------------
             flames = NewPS("Flames", current.flame, Vector3.zero, 420);
-            baseFlames = 130f;
+            flamesRate = 130f;
             {
                 ParticleSystem.MainModule m = flames.main;
                 m.startLifetime = new ParticleSystem.MinMaxCurve(0.30f, 0.75f);
@@ -303,7 +303,7 @@ namespace SurvivorFramework.Effects
                 sh.angle = 0f;
                 sh.radius = 0.32f * s;
                 sh.radiusThickness = 1f;
-                sh.length = H * 0.75f;
+                sh.length = height * 0.75f;
                 // The shape is rotated -90° about X so the cone's length points up the body.
                 sh.rotation = new Vector3(-90f, 0f, 0f);
 
@@ -342,10 +342,10 @@ namespace SurvivorFramework.Effects
             }
 
             // ---------------- BASE FLAMES: low fire hugging the feet ----------------
-            baseFlames2 = NewPS("BaseFlames", current.flame, Vector3.zero, 160);
-            baseBase = 55f;
+            baseFlames = NewPS("BaseFlames", current.flame, Vector3.zero, 160);
+            baseFlamesRate = 55f;
             {
-                ParticleSystem.MainModule m = baseFlames2.main;
+                ParticleSystem.MainModule m = baseFlames.main;
                 m.startLifetime = new ParticleSystem.MinMaxCurve(0.25f, 0.50f);
                 m.startSize3D = true;
                 m.startSizeX = new ParticleSystem.MinMaxCurve(0.60f * s, 1.00f * s);
@@ -354,14 +354,14 @@ namespace SurvivorFramework.Effects
                 m.startRotation = new ParticleSystem.MinMaxCurve(-0.25f, 0.25f);
                 m.startColor = new ParticleSystem.MinMaxGradient(current.light, current.mid);
 
-                ParticleSystem.ShapeModule sh = baseFlames2.shape;
+                ParticleSystem.ShapeModule sh = baseFlames.shape;
                 sh.enabled = true;
                 sh.shapeType = ParticleSystemShapeType.Circle;
                 sh.radius = 0.6f * s;
                 sh.radiusThickness = 0.45f;
                 sh.rotation = new Vector3(-90f, 0f, 0f);
 
-                ParticleSystem.VelocityOverLifetimeModule v = baseFlames2.velocityOverLifetime;
+                ParticleSystem.VelocityOverLifetimeModule v = baseFlames.velocityOverLifetime;
                 v.enabled = true;
                 v.space = ParticleSystemSimulationSpace.Local;
                 v.x = new ParticleSystem.MinMaxCurve(0f, 0f);
@@ -370,7 +370,7 @@ namespace SurvivorFramework.Effects
                 v.radial = new ParticleSystem.MinMaxCurve(-0.35f * s, -0.15f * s);
                 v.orbitalY = new ParticleSystem.MinMaxCurve(0.4f, 1.0f);
 
-                ParticleSystem.NoiseModule nz = baseFlames2.noise;
+                ParticleSystem.NoiseModule nz = baseFlames.noise;
                 nz.enabled = true;
                 nz.separateAxes = true;
                 nz.strengthX = 0.18f * s; nz.strengthY = 0.4f * s; nz.strengthZ = 0.18f * s;
@@ -379,32 +379,32 @@ namespace SurvivorFramework.Effects
                 nz.octaveCount = 2;
                 nz.damping = true;
 
-                ParticleSystem.RotationOverLifetimeModule ro = baseFlames2.rotationOverLifetime;
+                ParticleSystem.RotationOverLifetimeModule ro = baseFlames.rotationOverLifetime;
                 ro.enabled = true;
                 ro.z = new ParticleSystem.MinMaxCurve(-1.2f, 1.2f);
 
-                ParticleSystem.ColorOverLifetimeModule c = baseFlames2.colorOverLifetime;
+                ParticleSystem.ColorOverLifetimeModule c = baseFlames.colorOverLifetime;
                 c.enabled = true;
                 c.color = Fade(Color.white, current.deep, 0.34f, 0.12f, 0.5f);
 
-                ParticleSystem.SizeOverLifetimeModule so = baseFlames2.sizeOverLifetime;
+                ParticleSystem.SizeOverLifetimeModule so = baseFlames.sizeOverLifetime;
                 so.enabled = true;
                 so.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                     new Keyframe(0f, 0.5f), new Keyframe(0.2f, 1f), new Keyframe(0.6f, 0.9f), new Keyframe(1f, 0.4f)));
-                Flicker(baseFlames2, 3);
-                baseFlames2.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
+                Flicker(baseFlames, 3);
+                baseFlames.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
             }
 
             // ---------------- dynamic body aura: full-body colour FLOW (optional) ----------------
             if (current.body)
             {
-                aura = NewPS("Aura", current.body, new Vector3(0f, H * 0.56f, 0f), 24);
-                baseAura = 12f;
+                aura = NewPS("Aura", current.body, new Vector3(0f, height * 0.56f, 0f), 24);
+                auraRate = 12f;
                 ParticleSystem.MainModule m = aura.main;
                 m.startLifetime = new ParticleSystem.MinMaxCurve(0.3f, 0.5f);
                 m.startSize3D = true;
-                m.startSizeX = new ParticleSystem.MinMaxCurve(H * 0.83f, H * 0.99f);
-                m.startSizeY = new ParticleSystem.MinMaxCurve(H * 1.15f, H * 1.32f);
+                m.startSizeX = new ParticleSystem.MinMaxCurve(height * 0.83f, height * 0.99f);
+                m.startSizeY = new ParticleSystem.MinMaxCurve(height * 1.15f, height * 1.32f);
                 m.startSizeZ = 1f;
                 m.startRotation = new ParticleSystem.MinMaxCurve(-0.08f, 0.08f);
                 m.startColor = new ParticleSystem.MinMaxGradient(current.light, Color.Lerp(current.light, current.mid, 0.5f));
@@ -424,14 +424,14 @@ namespace SurvivorFramework.Effects
             }
 
             // ---------------- upper glow: light around the head and torso ----------------
-            glow = NewPS("Glow", current.glow, new Vector3(0f, H * 0.52f, 0f), 12);
-            baseGlow = 6f;
+            glow = NewPS("Glow", current.glow, new Vector3(0f, height * 0.52f, 0f), 12);
+            glowRate = 6f;
             {
                 ParticleSystem.MainModule m = glow.main;
                 m.startLifetime = 1.1f;
                 m.startSize3D = true;
-                m.startSizeX = new ParticleSystem.MinMaxCurve(H * 0.78f, H * 0.9f);
-                m.startSizeY = new ParticleSystem.MinMaxCurve(H * 1.15f, H * 1.25f);
+                m.startSizeX = new ParticleSystem.MinMaxCurve(height * 0.78f, height * 0.9f);
+                m.startSizeY = new ParticleSystem.MinMaxCurve(height * 1.15f, height * 1.25f);
                 m.startSizeZ = 1f;
                 m.startColor = current.mid;
 
@@ -446,11 +446,11 @@ namespace SurvivorFramework.Effects
 
             // ---------------- ground: expanding ring that grounds the effect ----------------
             ground = NewPS("Ground", current.glow, new Vector3(0f, 0.05f, 0f), 8);
-            baseGround = 2.5f;
+            groundRate = 2.5f;
             {
                 ParticleSystem.MainModule m = ground.main;
                 m.startLifetime = 0.9f;
-                m.startSize = H * 0.5f;
+                m.startSize = height * 0.5f;
                 m.startColor = Color.Lerp(current.mid, current.light, 0.3f);
 
                 ParticleSystem.ShapeModule sh = ground.shape;
@@ -467,17 +467,17 @@ namespace SurvivorFramework.Effects
             }
 
             // aura may be null when no body sheet was registered.
-            foreach (ParticleSystem ps in new[] { flames, baseFlames2, aura, glow, ground })
+            foreach (ParticleSystem ps in new[] { flames, baseFlames, aura, glow, ground })
                 if (ps) ps.Play();
 
             // colour wash: a point light around the body in the aura's lamp colour
             GameObject lgo = new GameObject("Light");
             lgo.transform.SetParent(root.transform, false);
-            lgo.transform.localPosition = new Vector3(0f, H * 0.55f, 0f);
+            lgo.transform.localPosition = new Vector3(0f, height * 0.55f, 0f);
             lamp = lgo.AddComponent<Light>();
             lamp.type = LightType.Point;
             lamp.color = current.lamp;
-            lamp.range = H * 2.4f;
+            lamp.range = height * 2.4f;
             // Starts dark; Update drives the intensity from the fade level on the same frame.
             lamp.intensity = 0f;
             lamp.shadows = LightShadows.None;

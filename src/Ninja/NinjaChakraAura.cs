@@ -41,10 +41,10 @@ namespace SurvivorFramework.Ninja
         private NinjaChakra ctl;
         private CharacterModel model;
         private GameObject root;
-        private ParticleSystem flames, aura, glow, ground, baseFlames2;
-        private float baseFlames, baseBase, baseAura, baseGlow, baseGround;
+        private ParticleSystem flames, aura, glow, ground, baseFlames;
+        private float flamesRate, baseFlamesRate, auraRate, glowRate, groundRate;
         private Light lamp;
-        private float level, H = 1.8f;
+        private float level, height = 1.8f;
         private bool lastSent;
         private static readonly Color CurseLight = new Color(0.86f, 0.62f, 1f);
         private static readonly Color CurseMid = new Color(0.62f, 0.2f, 0.95f);
@@ -94,8 +94,8 @@ namespace SurvivorFramework.Ninja
             void Life(ParticleSystem ps, Color end, float peak, float inAt, float outFrom) { if (ps) { ParticleSystem.ColorOverLifetimeModule c = ps.colorOverLifetime; c.color = Fade(Color.white, end, peak, inAt, outFrom); } }
             Start(flames, li, mid);
             Life(flames, deep, 0.38f, 0.12f, 0.55f);
-            Start(baseFlames2, li, mid);
-            Life(baseFlames2, deep, 0.34f, 0.12f, 0.5f);
+            Start(baseFlames, li, mid);
+            Life(baseFlames, deep, 0.34f, 0.12f, 0.5f);
             Start(aura, li, Color.Lerp(li, mid, 0.5f));
             Start(glow, mid, mid);
             Start(ground, Color.Lerp(mid, li, 0.3f), Color.Lerp(mid, li, 0.3f));
@@ -119,7 +119,7 @@ namespace SurvivorFramework.Ninja
             CapsuleCollider cap = GetComponent<CapsuleCollider>();
             // Height is floored at 1, so very small capsules still get a wisp built for at least 1
             // m.
-            if (cap) { H = Mathf.Max(1f, cap.height * transform.lossyScale.y); }
+            if (cap) { height = Mathf.Max(1f, cap.height * transform.lossyScale.y); }
         }
 
         private void OnDestroy()
@@ -239,11 +239,11 @@ namespace SurvivorFramework.Ninja
                 // jitter.
                 float breathe = 0.85f + 0.15f * Mathf.Sin(Time.time * 7f) + 0.1f * (Mathf.PerlinNoise(Time.time * 6f, 0.3f) - 0.5f);
                 Drag();
-                Rate(flames, baseFlames * level);
-                Rate(baseFlames2, baseBase * level);
-                Rate(aura, baseAura * level);
-                Rate(glow, baseGlow * level);
-                Rate(ground, baseGround * level);
+                Rate(flames, flamesRate * level);
+                Rate(baseFlames, baseFlamesRate * level);
+                Rate(aura, auraRate * level);
+                Rate(glow, glowRate * level);
+                Rate(ground, groundRate * level);
                 if (lamp)
                 {
                     // Peak intensity is about 2.2 × 1.05; in the passive state opacity scales it
@@ -316,7 +316,7 @@ namespace SurvivorFramework.Ninja
             {
                 // On a wall the feet are placed half a body below the pelvis
                 // along the wall normal.
-                anchor = pelvisT.position - smoothUp * (H * 0.5f);
+                anchor = pelvisT.position - smoothUp * (height * 0.5f);
             }
             // The world placement set here overrides the local foot offset from Build on every
             // frame that Align reaches.
@@ -392,13 +392,13 @@ namespace SurvivorFramework.Ninja
         {
             // Scale factor against the 1.8 m reference. For example, a 2.7 m capsule gives s =
             // 1.5, so flame sizes, radii and speeds grow by half.
-            float s = H / 1.8f;
+            float s = height / 1.8f;
             root = new GameObject("NinjaChakraAura");
             root.transform.SetParent(transform, false);
             // Root at the feet of the capsule.
             CapsuleCollider cap = GetComponent<CapsuleCollider>();
             // Without a capsule, the feet are taken to be half the height below the body origin.
-            float feetY = cap ? cap.center.y - cap.height * 0.5f : -H * 0.5f;
+            float feetY = cap ? cap.center.y - cap.height * 0.5f : -height * 0.5f;
             root.transform.localPosition = new Vector3(0f, feetY, 0f);
             flames = NewPS("Flames", flameMat, Vector3.zero, ParticleSystemSimulationSpace.Local, 420);
             ParticleSystem.MainModule fm = flames.main;
@@ -415,7 +415,7 @@ namespace SurvivorFramework.Ninja
             fs.angle = 0f;
             fs.radius = 0.32f * s;
             fs.radiusThickness = 1f;
-            fs.length = H * 0.75f;
+            fs.length = height * 0.75f;
             fs.rotation = new Vector3(-90, 0, 0);
             ParticleSystem.VelocityOverLifetimeModule fv = flames.velocityOverLifetime;
             fv.enabled = true;
@@ -446,23 +446,23 @@ namespace SurvivorFramework.Ninja
             ss.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.5f), new Keyframe(0.18f, 1f), new Keyframe(0.42f, 0.82f), new Keyframe(0.66f, 1.06f), new Keyframe(1f, 0.55f)));
             Flicker(flames, 3);
             flames.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
-            baseFlames = 130f;
+            flamesRate = 130f;
 
-            baseFlames2 = NewPS("BaseFlames", flameMat, Vector3.zero, ParticleSystemSimulationSpace.Local, 160);
-            ParticleSystem.MainModule bfm = baseFlames2.main;
+            baseFlames = NewPS("BaseFlames", flameMat, Vector3.zero, ParticleSystemSimulationSpace.Local, 160);
+            ParticleSystem.MainModule bfm = baseFlames.main;
             bfm.startLifetime = new ParticleSystem.MinMaxCurve(0.25f, 0.5f);
             bfm.startSize3D = true;
             bfm.startSizeX = new ParticleSystem.MinMaxCurve(0.6f * s, 1f * s);
             bfm.startSizeY = new ParticleSystem.MinMaxCurve(0.55f * s, 0.95f * s);
             bfm.startSizeZ = 1f;
             bfm.startRotation = new ParticleSystem.MinMaxCurve(-0.25f, 0.25f);
-            ParticleSystem.ShapeModule bfs = baseFlames2.shape;
+            ParticleSystem.ShapeModule bfs = baseFlames.shape;
             bfs.enabled = true;
             bfs.shapeType = ParticleSystemShapeType.Circle;
             bfs.radius = 0.6f * s;
             bfs.radiusThickness = 0.45f;
             bfs.rotation = new Vector3(-90, 0, 0);
-            ParticleSystem.VelocityOverLifetimeModule bfv = baseFlames2.velocityOverLifetime;
+            ParticleSystem.VelocityOverLifetimeModule bfv = baseFlames.velocityOverLifetime;
             bfv.enabled = true;
             bfv.space = ParticleSystemSimulationSpace.Local;
             bfv.x = new ParticleSystem.MinMaxCurve(0f, 0f);
@@ -470,7 +470,7 @@ namespace SurvivorFramework.Ninja
             bfv.y = new ParticleSystem.MinMaxCurve(0.9f * s, 1.7f * s);
             bfv.radial = new ParticleSystem.MinMaxCurve(-0.35f * s, -0.15f * s);
             bfv.orbitalY = new ParticleSystem.MinMaxCurve(0.4f, 1f);
-            ParticleSystem.NoiseModule bfz = baseFlames2.noise;
+            ParticleSystem.NoiseModule bfz = baseFlames.noise;
             bfz.enabled = true;
             bfz.separateAxes = true;
             bfz.strengthX = 0.18f * s;
@@ -480,29 +480,29 @@ namespace SurvivorFramework.Ninja
             bfz.scrollSpeed = 3f;
             bfz.octaveCount = 2;
             bfz.damping = true;
-            ParticleSystem.RotationOverLifetimeModule brv = baseFlames2.rotationOverLifetime;
+            ParticleSystem.RotationOverLifetimeModule brv = baseFlames.rotationOverLifetime;
             brv.enabled = true;
             brv.z = new ParticleSystem.MinMaxCurve(-1.2f, 1.2f);
-            ParticleSystem.ColorOverLifetimeModule bfc = baseFlames2.colorOverLifetime;
+            ParticleSystem.ColorOverLifetimeModule bfc = baseFlames.colorOverLifetime;
             bfc.enabled = true;
             bfc.color = Fade(Color.white, Deep, 0.34f, 0.12f, 0.5f);
-            ParticleSystem.SizeOverLifetimeModule bfso = baseFlames2.sizeOverLifetime;
+            ParticleSystem.SizeOverLifetimeModule bfso = baseFlames.sizeOverLifetime;
             bfso.enabled = true;
             bfso.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.5f), new Keyframe(0.2f, 1f), new Keyframe(0.6f, 0.9f), new Keyframe(1f, 0.4f)));
-            Flicker(baseFlames2, 3);
-            baseFlames2.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
-            baseBase = 55f;
+            Flicker(baseFlames, 3);
+            baseFlames.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
+            baseFlamesRate = 55f;
 
             // The body aura, only when its material is there.
             if (bodyMat)
             {
-                aura = NewPS("Aura", bodyMat, new Vector3(0f, H * 0.56f, 0f), ParticleSystemSimulationSpace.Local, 24);
+                aura = NewPS("Aura", bodyMat, new Vector3(0f, height * 0.56f, 0f), ParticleSystemSimulationSpace.Local, 24);
                 ParticleSystem.MainModule am = aura.main;
                 am.startLifetime = new ParticleSystem.MinMaxCurve(0.3f, 0.5f);
                 // Non-uniform sizes per axis so the aura is taller than wide.
                 am.startSize3D = true;
-                am.startSizeX = new ParticleSystem.MinMaxCurve(H * 0.83f, H * 0.99f);
-                am.startSizeY = new ParticleSystem.MinMaxCurve(H * 1.15f, H * 1.32f);
+                am.startSizeX = new ParticleSystem.MinMaxCurve(height * 0.83f, height * 0.99f);
+                am.startSizeY = new ParticleSystem.MinMaxCurve(height * 1.15f, height * 1.32f);
                 am.startSizeZ = 1f;
                 am.startRotation = new ParticleSystem.MinMaxCurve(-0.08f, 0.08f);
                 am.startColor = new ParticleSystem.MinMaxGradient(Light, new Color(0.4f, 0.7f, 1f));
@@ -516,15 +516,15 @@ namespace SurvivorFramework.Ninja
                 asz.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.94f, 1f, 1.06f));
                 Flicker(aura, 2);
                 aura.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
-                baseAura = 12f;
+                auraRate = 12f;
             }
 
-            glow = NewPS("Glow", glowMat, new Vector3(0f, H * 0.52f, 0f), ParticleSystemSimulationSpace.Local, 12);
+            glow = NewPS("Glow", glowMat, new Vector3(0f, height * 0.52f, 0f), ParticleSystemSimulationSpace.Local, 12);
             ParticleSystem.MainModule gm = glow.main;
             gm.startLifetime = 1.1f;
             gm.startSize3D = true;
-            gm.startSizeX = new ParticleSystem.MinMaxCurve(H * 0.78f, H * 0.9f);
-            gm.startSizeY = new ParticleSystem.MinMaxCurve(H * 1.15f, H * 1.25f);
+            gm.startSizeX = new ParticleSystem.MinMaxCurve(height * 0.78f, height * 0.9f);
+            gm.startSizeY = new ParticleSystem.MinMaxCurve(height * 1.15f, height * 1.25f);
             gm.startSizeZ = 1f;
             gm.startColor = new Color(0.35f, 0.65f, 1f);
             ParticleSystem.ShapeModule gsm = glow.shape;
@@ -533,13 +533,13 @@ namespace SurvivorFramework.Ninja
             gc.enabled = true;
             gc.color = Fade(Color.white, Color.white, 0.13f, 0.35f, 0.65f);
             glow.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.VerticalBillboard;
-            baseGlow = 6f;
+            glowRate = 6f;
 
             // Flat ring on the floor, faintly flickering
             ground = NewPS("Ground", glowMat, new Vector3(0f, 0.05f, 0f), ParticleSystemSimulationSpace.Local, 8);
             ParticleSystem.MainModule gmain = ground.main;
             gmain.startLifetime = 0.9f;
-            gmain.startSize = H * 0.5f;
+            gmain.startSize = height * 0.5f;
             gmain.startColor = new Color(0.4f, 0.7f, 1f);
             ParticleSystem.ShapeModule gshape = ground.shape;
             gshape.enabled = false;
@@ -550,21 +550,21 @@ namespace SurvivorFramework.Ninja
             gso.enabled = true;
             gso.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.6f, 1f, 1.5f));
             ground.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.HorizontalBillboard;
-            baseGround = 2.5f;
+            groundRate = 2.5f;
 
             // Playing starts only after every system is configured. A missing aura is skipped.
-            foreach (ParticleSystem ps in new[] { flames, baseFlames2, aura, glow, ground })
+            foreach (ParticleSystem ps in new[] { flames, baseFlames, aura, glow, ground })
             {
                 if (ps) { ps.Play(); }
             }
 
             GameObject lg = new GameObject("Light");
             lg.transform.SetParent(root.transform, false);
-            lg.transform.localPosition = new Vector3(0f, H * 0.55f, 0f);
+            lg.transform.localPosition = new Vector3(0f, height * 0.55f, 0f);
             lamp = lg.AddComponent<Light>();
             lamp.type = LightType.Point;
             lamp.color = Mid;
-            lamp.range = H * 2.4f;
+            lamp.range = height * 2.4f;
             // Starts dark; Update drives intensity from level, the flicker term and opacity.
             lamp.intensity = 0f;
             lamp.shadows = LightShadows.None;
