@@ -66,24 +66,24 @@ namespace SurvivorFramework.Ninja
 
             // wisps: smaller, faster particles that fade out quickly
             var wisps = PS(root.transform, "Wisps", dot, 30);
-            var streakMain = wisps.main;
-            streakMain.loop = false;
-            streakMain.duration = 0.1f;
-            streakMain.startLifetime = new ParticleSystem.MinMaxCurve(0.4f, 0.7f);
-            streakMain.startSize = new ParticleSystem.MinMaxCurve(0.35f, 0.6f);
-            streakMain.startSpeed = new ParticleSystem.MinMaxCurve(3f, 5f);
-            streakMain.startColor = new Color(0.9f, 0.9f, 0.93f);
-            var streakShape = wisps.shape;
-            streakShape.enabled = true;
-            streakShape.shapeType = ParticleSystemShapeType.Sphere;
-            streakShape.radius = 0.3f;
-            var streakLimit = wisps.limitVelocityOverLifetime;
-            streakLimit.enabled = true;
-            streakLimit.dampen = 0.4f;
-            streakLimit.limit = 0.5f;
-            var streakColor = wisps.colorOverLifetime;
-            streakColor.enabled = true;
-            streakColor.color = Fade(Color.white, Color.white, 0.85f, 0.04f, 0.4f);
+            var wispMain = wisps.main;
+            wispMain.loop = false;
+            wispMain.duration = 0.1f;
+            wispMain.startLifetime = new ParticleSystem.MinMaxCurve(0.4f, 0.7f);
+            wispMain.startSize = new ParticleSystem.MinMaxCurve(0.35f, 0.6f);
+            wispMain.startSpeed = new ParticleSystem.MinMaxCurve(3f, 5f);
+            wispMain.startColor = new Color(0.9f, 0.9f, 0.93f);
+            var wispShape = wisps.shape;
+            wispShape.enabled = true;
+            wispShape.shapeType = ParticleSystemShapeType.Sphere;
+            wispShape.radius = 0.3f;
+            var wispLimit = wisps.limitVelocityOverLifetime;
+            wispLimit.enabled = true;
+            wispLimit.dampen = 0.4f;
+            wispLimit.limit = 0.5f;
+            var wispColor = wisps.colorOverLifetime;
+            wispColor.enabled = true;
+            wispColor.color = Fade(Color.white, Color.white, 0.85f, 0.04f, 0.4f);
             Burst(wisps, 16);
 
             // fresh restart on every pool activation (OnEnable)
@@ -94,9 +94,9 @@ namespace SurvivorFramework.Ninja
 
         static ParticleSystem PS(Transform parent, string name, Material mat, int max)
         {
-            var holder = new GameObject(name);
-            holder.transform.SetParent(parent, false);
-            var ps = holder.AddComponent<ParticleSystem>();
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            var ps = go.AddComponent<ParticleSystem>();
             // The system is stopped and cleared right after creation, so nothing plays while its
             // settings are changed.
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -115,7 +115,7 @@ namespace SurvivorFramework.Ninja
             var shape = ps.shape;
             shape.enabled = false;
 
-            var r = holder.GetComponent<ParticleSystemRenderer>();
+            var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = mat;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
