@@ -120,7 +120,7 @@ namespace SurvivorFramework.Defense
 
             // Null when the scene has no ground graph or no node in range; the body then stays put
             // and the second smoke plays at the origin.
-            System.Nullable<Vector3> dest = FindSafeSpot(from, threat);
+            Vector3? dest = FindSafeSpot(from, threat);
             if (dest.HasValue)
             {
                 TeleportHelper.TeleportBody(body, dest.Value, false);
@@ -158,14 +158,14 @@ namespace SurvivorFramework.Defense
 
         // Picks a ground node within [minDistance, maxDistance] of the origin, preferring nodes far
         // from the threat, with a little random jitter.
-        private System.Nullable<Vector3> FindSafeSpot(Vector3 from, Vector3 threat)
+        private Vector3? FindSafeSpot(Vector3 from, Vector3 threat)
         {
             if (!SceneInfo.instance) return null;
             NodeGraph graph = SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground);
             if (!graph) return null;
 
             List<NodeGraph.NodeIndex> inRange = graph.FindNodesInRange(from, minDistance, maxDistance, HullMask.Human);
-            System.Nullable<Vector3> best = null;
+            Vector3? best = null;
             float bestScore = float.NegativeInfinity;
             for (int i = 0; i < inRange.Count; i++)
             {
@@ -193,13 +193,12 @@ namespace SurvivorFramework.Defense
             try {
             // Deterministic toss: `seed` comes over the wire so every copy of the same log matches.
             var rng = new System.Random(seed);
-            float ax(float a, float b) => a + (float)rng.NextDouble() * (b - a);
+            float RandomRange(float a, float b) => a + (float)rng.NextDouble() * (b - a);
             // For example, a body radius of 0.5 gives max(0.6, 1.7) = 1.7, times 0.9 = 1.53 units
             // long.
             float size = Mathf.Max(0.6f, (body ? body.radius : 0.5f) * 3.4f) * logHeightScale;
 
             GameObject log;
-            float srcLen = 1f; // raw authored length, in the prefab's own unscaled space
             if (logPrefab)
             {
                 log = UnityEngine.Object.Instantiate(logPrefab);
@@ -208,7 +207,7 @@ namespace SurvivorFramework.Defense
                 // Bounds start empty and grow with each renderer's world bounds; with no renderers
                 // the source length falls back to 1.
                 foreach (var r in log.GetComponentsInChildren<Renderer>()) { if (!first) { bb = r.bounds; first = true; } else bb.Encapsulate(r.bounds); }
-                float srcSize = first ? Mathf.Max(0.05f, bb.size.y) : 1f; srcLen = srcSize;
+                float srcSize = first ? Mathf.Max(0.05f, bb.size.y) : 1f;
                 // For example, a prefab 4 units tall with size 1.53 is scaled by 0.3825.
                 log.transform.localScale *= size / srcSize;
             }
@@ -229,7 +228,7 @@ namespace SurvivorFramework.Defense
 
             // Place flat at the swap origin with a random yaw; the fallback cylinder is pivoted at its
             // centre, so it is raised half a length to rest its base there too.
-            log.transform.SetPositionAndRotation(at + Vector3.up * (logPrefab ? 0.02f : 0.02f + size * 0.5f), Quaternion.Euler(0f, ax(0f, 360f), 0f));
+            log.transform.SetPositionAndRotation(at + Vector3.up * (logPrefab ? 0.02f : 0.02f + size * 0.5f), Quaternion.Euler(0f, RandomRange(0f, 360f), 0f));
 
             // Own capsule collider on a child so the rigidbody settles on the ground.
             var colHost = new GameObject("LogCollider") { layer = LayerIndex.debris.intVal };
@@ -250,13 +249,13 @@ namespace SurvivorFramework.Defense
             rb.mass = logMass; rb.drag = 0.1f; rb.angularDrag = 0.6f;
             rb.interpolation = RigidbodyInterpolation.Interpolate;
             rb.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
-            rb.velocity = away * logPush * ax(0.7f, 1.2f) + Vector3.up * logPop;
+            rb.velocity = away * logPush * RandomRange(0.7f, 1.2f) + Vector3.up * logPop;
             // Spin about the horizontal axis perpendicular to the push, plus a random-direction twist.
             Vector3 tipAxis = Vector3.Cross(Vector3.up, away).normalized;
             // Cross gives zero when away is vertical; the code then spins around world X.
             if (tipAxis.sqrMagnitude < 1e-4f) tipAxis = Vector3.right;
-            rb.angularVelocity = tipAxis * logTip * ax(0.8f, 1.2f)
-                                   + Vector3.up * logTwist * (rng.NextDouble() < 0.5 ? -1f : 1f) * ax(0.6f, 1.2f);
+            rb.angularVelocity = tipAxis * logTip * RandomRange(0.8f, 1.2f)
+                                   + Vector3.up * logTwist * (rng.NextDouble() < 0.5 ? -1f : 1f) * RandomRange(0.6f, 1.2f);
             rb.maxAngularVelocity = 20f;
             // Each log removes itself after logLifetime seconds with a small smoke puff.
             log.AddComponent<LogVanish>().life = logLifetime;
