@@ -86,7 +86,7 @@ namespace SurvivorFramework.Ninja
         {
             // Without a walking state (remote copies) fall back to the model's own up vs world up, with
             // ground under the feet along it.
-            if ((bool)walker && walker.onWall) return true;
+            if (walker && walker.onWall) return true;
             // Only remote copies use the fallback; the authority relies on its own walker, so a
             // false onWall there is final.
             if (!body || body.hasEffectiveAuthority || !modelT) return false;
