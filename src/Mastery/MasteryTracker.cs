@@ -164,9 +164,9 @@ public class MasteryTracker : MonoBehaviour
 
     internal void ReceiveKillCredit(bool elite, bool boss)
     {
-        var mult = xpPerKill();
-        if (elite) mult *= eliteKillMult();
-        if (boss) mult *= bossKillMult();
-        AddXp(mult);
+        var xp = xpPerKill();
+        if (elite) xp *= eliteKillMult();
+        if (boss) xp *= bossKillMult();
+        AddXp(xp);
     }
 }

@@ -28,8 +28,8 @@ public class BoneScaleGuard : MonoBehaviour
 
     private bool Bad(float v, float r)
     {
-        var mag = Mathf.Abs(r) > 0.0001f ? v / r : 1f;
-        return mag > Max || mag < Min;
+        var ratio = Mathf.Abs(r) > 0.0001f ? v / r : 1f;
+        return ratio > Max || ratio < Min;
     }
 
     private void LateUpdate()

@@ -174,10 +174,10 @@ namespace SurvivorFramework.Ninja
             {
                 if (self.characterBody)
                 {
-                    var ninjabody = self.characterBody.GetComponent<NinjaChakra>();
+                    var chakra = self.characterBody.GetComponent<NinjaChakra>();
                     // Checked before orig, so the lock also blocks skills that would otherwise be
                     // ready.
-                    if (ninjabody && (ninjabody.isCharging || ninjabody.skillLock > 0))
+                    if (chakra && (chakra.isCharging || chakra.skillLock > 0))
                         return false;
                 }
                 return orig(self);

@@ -143,7 +143,7 @@ namespace SurvivorFramework.Ninja
             var aim = GetAimRay().direction;
             // A normal pointing mostly down (y below -0.5) means the character hangs from a
             // ceiling.
-            bool cling = surfaceNormal.HasValue && surfaceNormal.Value.y < -0.5f;
+            bool fromCeiling = surfaceNormal.HasValue && surfaceNormal.Value.y < -0.5f;
 
             // push the aim away from the surface so the leap doesn't clip back into it
             if (surfaceNormal.HasValue)
@@ -165,8 +165,8 @@ namespace SurvivorFramework.Ninja
             float pitch = Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f));
             float minPitch = cfg.leapMinPitch() * Mathf.Deg2Rad;
             const float maxPitch = 80f * Mathf.Deg2Rad;
-            pitch = cling ? Mathf.Clamp(pitch, -maxPitch, maxPitch)
-                          : Mathf.Clamp(pitch, minPitch, maxPitch);
+            pitch = fromCeiling ? Mathf.Clamp(pitch, -maxPitch, maxPitch)
+                                : Mathf.Clamp(pitch, minPitch, maxPitch);
 
             aim = fwd * Mathf.Cos(pitch) + Vector3.up * Mathf.Sin(pitch);
 
