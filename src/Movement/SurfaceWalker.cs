@@ -112,8 +112,7 @@ namespace SurvivorFramework.Movement
         public bool JumpOff()
         {
             if (!onWall || !body) return false;
-            Vector3 n = surfaceNormal;
-            Release(n * jumpAwaySpeed + (mode == Mode.Ceiling ? Vector3.zero : Vector3.up * body.jumpPower));
+            Release(surfaceNormal * jumpAwaySpeed + (mode == Mode.Ceiling ? Vector3.zero : Vector3.up * body.jumpPower));
             return true;
         }
 
